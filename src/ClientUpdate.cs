@@ -1,0 +1,4 @@
+namespace FenleNex.Win.SharedDependencies.Connect
+{
+    public record ClientUpdate(string Name, bool Enabled);
+}

@@ -1,0 +1,4 @@
+namespace FenleNex.Win.SharedDependencies.Connect
+{
+    public delegate void ConnectionStatusEventHandler(ConnectionStatus status, string description);
+}

@@ -1,0 +1,7 @@
+namespace FenleNex.Win.SharedDependencies.Connect
+{
+    public class Pincode
+    {
+        public string Code { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace FenleNex.Win.SharedDependencies.Connect
+{
+    public record TransferGroupCreate(List<TransferCreate> Transfers);
+}
