@@ -602,7 +602,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
             {
                 // Wakes when the least recently sent in-progress transfer goes stale. For example,
                 // a stale timeout of 30 s with the oldest sent 12 s ago gives a delay of 18 s; a
-                // negative delay is clamped to zero.
+                // shorter delay is raised to 1 ms.
                 var oldestAge = DateTime.UtcNow - _transferUpdates.Where(tu => TransferInProgress(tu.Value.Update.State))
                     .Min(transferUpdate => transferUpdate.Value.LastSentTime);
                 var delay = TimeSpan.FromSeconds(_connectResources.TransferStaleTimeoutWithOffset) - oldestAge;
@@ -621,7 +621,9 @@ namespace FenleNex.Win.SharedDependencies.Connect
         {
             try
             {
-                delay = (delay.TotalMilliseconds > 0) ? delay : TimeSpan.Zero;
+                // At least 1 ms, so the delay never completes at once: the pulse then comes from
+                // another thread after this one waits, not before, where it would be lost.
+                delay = TimeSpan.FromMilliseconds(Math.Max(1, Math.Ceiling(delay.TotalMilliseconds)));
                 // A fresh source per delay, since a pulse cancels the current one and a cancelled
                 // source cannot be reset.
                 _checkStaleTransfersDelayCancelToken = new CancellationTokenSource();
