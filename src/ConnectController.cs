@@ -602,7 +602,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
             {
                 // Wakes when the least recently sent in-progress transfer goes stale. For example,
                 // a stale timeout of 30 s with the oldest sent 12 s ago gives a delay of 18 s; a
-                // shorter delay is raised to 1 ms.
+                // delay under 1 ms, a negative one too, is raised to 1 ms.
                 var oldestAge = DateTime.UtcNow - _transferUpdates.Where(tu => TransferInProgress(tu.Value.Update.State))
                     .Min(transferUpdate => transferUpdate.Value.LastSentTime);
                 var delay = TimeSpan.FromSeconds(_connectResources.TransferStaleTimeoutWithOffset) - oldestAge;
