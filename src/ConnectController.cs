@@ -195,8 +195,8 @@ namespace FenleNex.Win.SharedDependencies.Connect
         public bool CancelTransfers()
         {
             // Makes the loop drain all queues: every pending call is started without waiting and
-            // then removed. The loop then exits and sets the reset event. The caller blocks until
-            // that happens.
+            // then removed; without a client, the calls that need one are dropped unsent. The loop
+            // then exits and sets the reset event. The caller blocks until that happens.
             _dispose = true;
 
             PulseSendThread(true);
@@ -373,8 +373,9 @@ namespace FenleNex.Win.SharedDependencies.Connect
                         Thread.Sleep((int)waitms);
                     }
 
-                    // The thread idles here while no calls are pending
-                    if (SendListsEmpty() || _connectResources.MaxConsecutiveTimeoutsReached || _connectResources.MaxConsecutiveErrorsReached)
+                    // The thread idles here while no calls are pending. While disposing without a
+                    // client the other queues cannot be sent, so the loop ends with them unsent.
+                    if (SendListsEmpty() || (_dispose && _client == null) || _connectResources.MaxConsecutiveTimeoutsReached || _connectResources.MaxConsecutiveErrorsReached)
                     {
                         if (_connectResources.MaxConsecutiveTimeoutsReached)
                         {
@@ -580,15 +581,16 @@ namespace FenleNex.Win.SharedDependencies.Connect
 
                 // The thread is started by the first pulse, not by the constructor or
                 // CreateClient. A queued client creation therefore goes out only once some other
-                // request pulses.
-                if (!_sendThread.IsAlive)
+                // request pulses. Once the thread has ended after CancelTransfers, it is not
+                // started again.
+                lock (_sendThreadSync)
                 {
-                    _logger.Debug("Thread start");
-                    _sendThread.Start();
-                }
-                else
-                {
-                    lock (_sendThreadSync)
+                    if (_sendThread.ThreadState.HasFlag(ThreadState.Unstarted))
+                    {
+                        _logger.Debug("Thread start");
+                        _sendThread.Start();
+                    }
+                    else
                     {
                         Monitor.Pulse(_sendThreadSync);
                     }

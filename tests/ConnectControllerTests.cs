@@ -164,6 +164,19 @@ namespace FenleNex.Win.SharedDependencies.Connect.Tests
             var cancel = Task.Run(() => _connect.CancelTransfers());
             Assert.True(cancel.Wait(_timeout) && cancel.Result);
             Assert.True(Until(c => c.Name == "Last name"));
+            // A request after shutdown finds the send thread ended; it must not throw.
+            _connect.UpdateClient("After shutdown");
+        }
+
+        [Fact]
+        public void CancelTransfers_EndsWhileTheClientCreationIsStillQueued()
+        {
+            // Every call is over the rate limit, so the client creation stays queued.
+            Start("--Limit=0", "--Window=2");
+            CreateClient("Test PC");
+            _connect.GetPincode();
+            var cancel = Task.Run(() => _connect.CancelTransfers());
+            Assert.True(cancel.Wait(_timeout) && cancel.Result);
         }
 
         [Fact]
