@@ -19,6 +19,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
         private readonly object _sendThreadSync = new Object();
         private ClientResponse _client;
         private bool _dispose;
+        private bool _sendThreadPulsed;
         private ManualResetEvent _resetEvent;
         private bool _demoMode;
         private string _connectionStateDescription;
@@ -395,7 +396,13 @@ namespace FenleNex.Win.SharedDependencies.Connect
                             // Schedules a pulse for when the next in-progress transfer goes stale,
                             // so the wait below ends in time for a stale resend.
                             WakeUpOnTransfersGoingStale();
-                            Monitor.Wait(_sendThreadSync);
+                            // A pulse that came since the last wait, before this one, is not lost:
+                            // the thread goes round once more instead.
+                            if (!_sendThreadPulsed)
+                            {
+                                Monitor.Wait(_sendThreadSync);
+                            }
+                            _sendThreadPulsed = false;
                         }
                     }
 
@@ -592,6 +599,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
                     }
                     else
                     {
+                        _sendThreadPulsed = true;
                         Monitor.Pulse(_sendThreadSync);
                     }
                 }
@@ -604,7 +612,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
             {
                 // Wakes when the least recently sent in-progress transfer goes stale. For example,
                 // a stale timeout of 30 s with the oldest sent 12 s ago gives a delay of 18 s; a
-                // delay under 1 ms, a negative one too, is raised to 1 ms.
+                // negative delay is clamped to zero.
                 var oldestAge = DateTime.UtcNow - _transferUpdates.Where(tu => TransferInProgress(tu.Value.Update.State))
                     .Min(transferUpdate => transferUpdate.Value.LastSentTime);
                 var delay = TimeSpan.FromSeconds(_connectResources.TransferStaleTimeoutWithOffset) - oldestAge;
@@ -623,9 +631,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
         {
             try
             {
-                // At least 1 ms, so the delay never completes at once: the pulse then comes from
-                // another thread after this one waits, not before, where it would be lost.
-                delay = TimeSpan.FromMilliseconds(Math.Max(1, Math.Ceiling(delay.TotalMilliseconds)));
+                delay = (delay.TotalMilliseconds > 0) ? delay : TimeSpan.Zero;
                 // A fresh source per delay, since a pulse cancels the current one and a cancelled
                 // source cannot be reset.
                 _checkStaleTransfersDelayCancelToken = new CancellationTokenSource();
