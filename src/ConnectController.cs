@@ -137,12 +137,15 @@ namespace FenleNex.Win.SharedDependencies.Connect
         {
 
             // Skip updates for transfers not yet created in Connect
-            if (_transfersNotCreated.Contains(uuid))
+            lock (_transfersNotCreated)
             {
-                // The set is filled when a transfer group could not be created and no retry is
-                // allowed.
-                _logger.Debug($"Not updating transfer {uuid}");
-                return;
+                if (_transfersNotCreated.Contains(uuid))
+                {
+                    // The set is filled on the send thread when a transfer group could not be
+                    // created and no retry is allowed.
+                    _logger.Debug($"Not updating transfer {uuid}");
+                    return;
+                }
             }
 
             if (state == TransferStatus.COMPLETED
@@ -306,9 +309,12 @@ namespace FenleNex.Win.SharedDependencies.Connect
                                     // them.
                                     if (success == null || !(bool)success && !retry)
                                     {
-                                        foreach (var trf in transferGroup.Transfers)
+                                        lock (_transfersNotCreated)
                                         {
-                                            _transfersNotCreated.Add(trf.Uuid);
+                                            foreach (var trf in transferGroup.Transfers)
+                                            {
+                                                _transfersNotCreated.Add(trf.Uuid);
+                                            }
                                         }
                                     }
                                 }
@@ -342,16 +348,15 @@ namespace FenleNex.Win.SharedDependencies.Connect
                         // A call was made this round when success is set. Its message leaves the
                         // queue on success, on a failure that allows no retry, or on any outcome
                         // while disposing. Otherwise it stays at the head and is tried again in a
-                        // later round.
+                        // later round, before any lower queue.
                         if (success != null && (_dispose || (bool)success || !retry /* No retry enabled */))
                         {
                             messageQueue.RemoveById(sendMessageUuid);
-
-                            if (!_dispose)
-                            {
-                                // While disposing go on with the next queues, otherwise one call per round
-                                break;
-                            }
+                        }
+                        if (success != null && !_dispose)
+                        {
+                            // While disposing go on with the next queues, otherwise one call per round
+                            break;
                         }
                     }
 
