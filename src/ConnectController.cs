@@ -285,7 +285,7 @@ namespace FenleNex.Win.SharedDependencies.Connect
                                     (success, retry, Pincode pincode) = SendMessageToConnect(() => { return _connectResources.GeneratePincode(); });
                                     if ((bool)success && pincode != null)
                                     {
-                                        Pincode = pincode as Pincode;
+                                        Pincode = pincode;
                                         PincodeChangedEvent?.Invoke(this, new EventArgs());
                                     }
                                 }
